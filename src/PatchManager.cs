@@ -301,9 +301,9 @@ internal sealed class PatchManager
     private static bool IsUnderDirectory(string root, string path)
     {
         string basePath = Path.GetFullPath(string.IsNullOrEmpty(root) ? "." : root);
-        if (!basePath.EndsWith("\\"))
+        if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
         {
-            basePath += "\\";
+            basePath += Path.DirectorySeparatorChar;
         }
         string fullPath = Path.GetFullPath(path);
         return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);

@@ -1,0 +1,55 @@
+using System.Globalization;
+
+public delegate void StatusCallback(int status, string message);
+
+public sealed partial class MainForm
+{
+  public sealed partial class StatusUpdater
+  {
+    public void ca(StatusCallback callback)
+    {
+      this.callback = callback;
+
+      LocalizedStrings.SetResourceCulture(new CultureInfo(Program.CurrentCultureName));
+    }
+
+    public string ca(int index)
+    {
+      return LocalizedStrings.GetResourceManager().GetString(index.ToString(), LocalizedStrings.GetResourceCulture());
+    }
+
+    public void ca()
+    {
+      PatchManager patchManager = new PatchManager();
+
+      patchManager.UseLocalSource = Program.LaunchMode == "";
+
+      this.Report(0, this.ca(1));
+
+      patchManager.LoadAllLists(Program.BaseLocation, Program.CacheDirectory);
+
+      bool saved = true;
+
+      if (patchManager.NeedsUpdate())
+      {
+        this.Report(0, this.ca(2));
+
+        patchManager.UpdateOutdatedFiles(Program.BaseLocation, Program.CacheDirectory);
+
+        saved = patchManager.SaveLocalList(Program.CacheDirectory);
+      }
+
+      if (saved)
+        this.Report(2, patchManager.Notes);
+      else
+        this.Report(1, this.ca(3));
+
+      this.IsDone = true;
+    }
+
+    private void Report(int status, string message)
+    {
+      this.owner.Invoke(this.callback, new object[] { status, message });
+    }
+  }
+}
