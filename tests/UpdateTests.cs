@@ -49,8 +49,14 @@ public sealed class UpdateTests : IDisposable
         while (true)
         {
           HttpListenerContext context = listener.GetContext();
-          byte[] data = File.ReadAllBytes(Path.Combine(source, context.Request.Url.AbsolutePath.Substring(1)));
-          context.Response.OutputStream.Write(data, 0, data.Length);
+          string file = Path.Combine(source, context.Request.Url.AbsolutePath.Substring(1));
+          if (File.Exists(file))
+          {
+            byte[] data = File.ReadAllBytes(file);
+            context.Response.OutputStream.Write(data, 0, data.Length);
+          }
+          else
+            context.Response.StatusCode = 404;
           context.Response.Close();
         }
       }
@@ -155,6 +161,8 @@ public sealed class UpdateTests : IDisposable
       bound.Interval = 10000;
       bound.Tick += (sender, e) => Application.OpenForms[Application.OpenForms.Count - 1].Close();
       bound.Start();
+      // Mono raises Load before the window knows its thread, so a quick worker's Invoke would run on the worker: make the handle first.
+      IntPtr handle = form.Handle;
       form.Show();
       Control button = form.Controls["button1"];
       while (!button.Visible && form.Visible)
