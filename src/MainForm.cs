@@ -57,7 +57,7 @@ public sealed partial class MainForm : Form
         Process.Start(Program.ApplicationPath);
       }
     }
-    catch {}
+    catch (Exception exception) { MessageBox.Show(exception.Message); }
 
     this.Close();
   }

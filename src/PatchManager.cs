@@ -96,16 +96,17 @@ internal sealed class PatchManager
         {
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url + this.ListFileName);
             httpWebRequest.UserAgent = "5pb3otpg45n5hdrqm9gqipidpfl7rqzf";
-            WebResponse response = httpWebRequest.GetResponse();
-            Stream responseStream = response.GetResponseStream();
-            if (responseStream != null)
+            using (WebResponse response = httpWebRequest.GetResponse())
             {
-                StreamReader streamReader = new StreamReader(responseStream, Encoding.GetEncoding("UTF-8"));
-                this.ReadList(streamReader);
-                streamReader.Close();
-                responseStream.Close();
+                Stream responseStream = response.GetResponseStream();
+                if (responseStream != null)
+                {
+                    StreamReader streamReader = new StreamReader(responseStream, Encoding.GetEncoding("UTF-8"));
+                    this.ReadList(streamReader);
+                    streamReader.Close();
+                    responseStream.Close();
+                }
             }
-            response.Close();
         }
         catch
         {
@@ -216,20 +217,22 @@ internal sealed class PatchManager
 
     public bool LoadAllLists(string source, string target)
     {
+        bool loaded;
         if (UseLocalSource)
         {
-            LoadLocalList(source);
+            loaded = LoadLocalList(source);
         }
         else
         {
-            LoadRemoteList(source);
+            loaded = LoadRemoteList(source);
         }
         LoadRemoteManifest(target);
-        return true;
+        return loaded;
     }
 
     public bool UpdateOutdatedFiles(string source, string target)
     {
+        bool updated = true;
         for (int j = 0; j < LocalFiles.Count; j++)
         {
             string text = string.Empty;
@@ -290,12 +293,16 @@ internal sealed class PatchManager
                 if (CopyOrDownloadFile(fileName, targetDirectory + fileName))
                 {
                     Application.DoEvents();
-                    ExtractFile(targetDirectory + fileName, targetDirectory + targetName);
+                    updated = ExtractFile(targetDirectory + fileName, targetDirectory + targetName) && updated;
+                }
+                else
+                {
+                    updated = false;
                 }
             }
             Application.DoEvents();
         }
-        return true;
+        return updated;
     }
 
     private static bool IsUnderDirectory(string root, string path)
@@ -381,16 +388,17 @@ internal sealed class PatchManager
                 }
                 else
                 {
-                    WebClient webClient = new WebClient();
-                    if (fileName.EndsWith(".lzma"))
+                    using (WebClient webClient = new WebClient())
                     {
-                        webClient.DownloadFile(RootPath + fileName, destination);
+                        if (fileName.EndsWith(".lzma"))
+                        {
+                            webClient.DownloadFile(RootPath + fileName, destination);
+                        }
+                        else
+                        {
+                            webClient.DownloadFile(RootPath + fileName + ".gz", destination + ".gz");
+                        }
                     }
-                    else
-                    {
-                        webClient.DownloadFile(RootPath + fileName + ".gz", destination + ".gz");
-                    }
-                    webClient.Dispose();
                 }
                 return true;
             }
@@ -419,14 +427,11 @@ internal sealed class PatchManager
             try
             {
                 byte[] array = new byte[1024];
-                FileStream stream = new FileStream(path + ".gz", FileMode.Open, FileAccess.Read);
-                GZipStream gZipStream = new GZipStream(stream, CompressionMode.Decompress);
-                FileStream fileStream = new FileStream(destination, FileMode.Create);
-                using (stream)
+                using (FileStream stream = new FileStream(path + ".gz", FileMode.Open, FileAccess.Read))
                 {
-                    using (fileStream)
+                    using (GZipStream gZipStream = new GZipStream(stream, CompressionMode.Decompress))
                     {
-                        using (gZipStream)
+                        using (FileStream fileStream = new FileStream(destination, FileMode.Create))
                         {
                             int num2;
                             while ((num2 = gZipStream.Read(array, 0, array.Length)) > 0)
@@ -444,9 +449,9 @@ internal sealed class PatchManager
                 Application.DoEvents();
                 continue;
             }
-            break;
+            return true;
         }
-        return true;
+        return false;
     }
 
     private bool ExtractArchive(string path, string destination)
@@ -479,7 +484,7 @@ internal sealed class PatchManager
                     gZipStream.ReadByte();
                 }
                 int num = gZipStream.ReadByte();
-                gZipStream.Read(array, 0, num);
+                ReadBlock(gZipStream, array, num);
                 int num2 = BitConverter.ToInt32(array, 0);
                 int num3 = 0;
                 do
@@ -489,15 +494,16 @@ internal sealed class PatchManager
                         gZipStream.ReadByte();
                     }
                     num = gZipStream.ReadByte();
-                    gZipStream.Read(array, 0, num);
+                    array = new byte[1024];
+                    ReadBlock(gZipStream, array, num);
                     int num4 = BitConverter.ToInt32(array, 0);
                     num = gZipStream.ReadByte();
                     array = new byte[num];
-                    gZipStream.Read(array, 0, num);
+                    ReadBlock(gZipStream, array, num);
                     string text2 = Encoding.Unicode.GetString(array);
                     num = gZipStream.ReadByte();
                     array = new byte[num];
-                    gZipStream.Read(array, 0, num);
+                    ReadBlock(gZipStream, array, num);
                     string @string = Encoding.Unicode.GetString(array);
                     for (int i = 0; i < 4; i++)
                     {
@@ -510,7 +516,7 @@ internal sealed class PatchManager
                         Directory.CreateDirectory(destination + text + text2);
                     }
                     byte[] array2 = new byte[num4];
-                    gZipStream.Read(array2, 0, num4);
+                    ReadBlock(gZipStream, array2, num4);
                     if (inside)
                     {
                         FileStream fileStream2 = new FileStream(entryPath, FileMode.Create);
@@ -538,6 +544,16 @@ internal sealed class PatchManager
         }
         DeleteFileIfExists(path);
         return true;
+    }
+
+    private static void ReadBlock(Stream stream, byte[] buffer, int count)
+    {
+        int offset = 0;
+        int read;
+        while (offset < count && (read = stream.Read(buffer, offset, count - offset)) > 0)
+        {
+            offset += read;
+        }
     }
 
     public void DeleteFileIfExists(string path)

@@ -3,6 +3,7 @@ using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Windows.Forms;
 
 internal static class Program
@@ -83,7 +84,7 @@ internal static class Program
       Process[] processArray = Program.FindProcessesByPath(path);
 
       if (processArray.Length == 0)
-        processArray = Process.GetProcessesByName(path);
+        processArray = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
 
       foreach (Process process in processArray)
       {
@@ -123,6 +124,8 @@ internal static class Program
 
       if (0 < str.Length && path.Equals(str.ToLower()))
         arrayList.Add((object) process);
+      else
+        process.Dispose();
     }
 
     return (Process[]) arrayList.ToArray(typeof (Process));

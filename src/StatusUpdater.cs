@@ -26,20 +26,16 @@ public sealed partial class MainForm
 
       this.Report(0, this.ca(1));
 
-      patchManager.LoadAllLists(Program.BaseLocation, Program.CacheDirectory);
+      bool succeeded = patchManager.LoadAllLists(Program.BaseLocation, Program.CacheDirectory);
 
-      bool saved = true;
-
-      if (patchManager.NeedsUpdate())
+      if (succeeded && patchManager.NeedsUpdate())
       {
         this.Report(0, this.ca(2));
 
-        patchManager.UpdateOutdatedFiles(Program.BaseLocation, Program.CacheDirectory);
-
-        saved = patchManager.SaveLocalList(Program.CacheDirectory);
+        succeeded = patchManager.UpdateOutdatedFiles(Program.BaseLocation, Program.CacheDirectory) && patchManager.SaveLocalList(Program.CacheDirectory);
       }
 
-      if (saved)
+      if (succeeded)
         this.Report(2, patchManager.Notes);
       else
         this.Report(1, this.ca(3));

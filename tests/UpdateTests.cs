@@ -122,11 +122,16 @@ public sealed class UpdateTests : IDisposable
   }
 
   [Fact]
-  public void NoAnswerFromTheSourceReportsFailureAndKeepsTheInstalledList()
+  public void NoAnswerFromTheSourceOrAMissingFileReportsFailureAndKeepsTheInstalledList()
   {
     string game = this.WritePatch("game", "1\r\na.txt,1\r\nlog=\r\nOld notes.\r\n");
 
     List<string> reports = this.Run("1", "http://127.0.0.1:" + UpdateTests.FreePort() + "/", game);
+
+    Assert.Equal("1:The update failed.", reports[reports.Count - 1]);
+    Assert.Equal("1\r\na.txt,1\r\nlog=\r\nOld notes.\r\n", File.ReadAllText(Path.Combine(game, "info.dat")));
+
+    reports = this.Run("", this.WritePatch("source", "2\r\na.txt,2\r\nlog=\r\nNew notes.\r\n"), game);
 
     Assert.Equal("1:The update failed.", reports[reports.Count - 1]);
     Assert.Equal("1\r\na.txt,1\r\nlog=\r\nOld notes.\r\n", File.ReadAllText(Path.Combine(game, "info.dat")));
