@@ -26,13 +26,13 @@ public sealed partial class MainForm : Form
   {
     this.statusUpdater = new MainForm.StatusUpdater(this);
 
-    this.statusUpdater.ca(new StatusCallback(this.ShowStatus));
+    this.statusUpdater.SetCallback(new StatusCallback(this.ShowStatus));
 
-    this.workerThread = new Thread(new ThreadStart(this.statusUpdater.ca));
+    this.workerThread = new Thread(new ThreadStart(this.statusUpdater.Run));
 
     this.workerThread.Start();
 
-    this.button1.Text = this.statusUpdater.ca(0);
+    this.button1.Text = this.statusUpdater.GetString(0);
   }
 
   public void ShowStatus(int status, string message)

@@ -6,31 +6,31 @@ public sealed partial class MainForm
 {
   public sealed partial class StatusUpdater
   {
-    public void ca(StatusCallback callback)
+    public void SetCallback(StatusCallback callback)
     {
       this.callback = callback;
 
       LocalizedStrings.SetResourceCulture(new CultureInfo(Program.CurrentCultureName));
     }
 
-    public string ca(int index)
+    public string GetString(int index)
     {
       return LocalizedStrings.GetResourceManager().GetString(index.ToString(), LocalizedStrings.GetResourceCulture());
     }
 
-    public void ca()
+    public void Run()
     {
       PatchManager patchManager = new PatchManager();
 
       patchManager.UseLocalSource = Program.LaunchMode == "";
 
-      this.Report(0, this.ca(1));
+      this.Report(0, this.GetString(1));
 
       bool succeeded = patchManager.LoadAllLists(Program.BaseLocation, Program.CacheDirectory);
 
       if (succeeded && patchManager.NeedsUpdate())
       {
-        this.Report(0, this.ca(2));
+        this.Report(0, this.GetString(2));
 
         succeeded = patchManager.UpdateOutdatedFiles(Program.BaseLocation, Program.CacheDirectory) && patchManager.SaveLocalList(Program.CacheDirectory);
       }
@@ -38,7 +38,7 @@ public sealed partial class MainForm
       if (succeeded)
         this.Report(2, patchManager.Notes);
       else
-        this.Report(1, this.ca(3));
+        this.Report(1, this.GetString(3));
 
       this.IsDone = true;
     }

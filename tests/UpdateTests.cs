@@ -190,8 +190,8 @@ public sealed class UpdateTests : IDisposable
     {
       IntPtr handle = owner.Handle;
       MainForm.StatusUpdater statusUpdater = new MainForm.StatusUpdater(owner);
-      statusUpdater.ca((status, message) => reports.Add(status + ":" + message));
-      statusUpdater.ca();
+      statusUpdater.SetCallback((status, message) => reports.Add(status + ":" + message));
+      statusUpdater.Run();
     }
 
     return reports;
