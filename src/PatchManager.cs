@@ -9,13 +9,13 @@ using System.Windows.Forms;
 
 internal sealed class PatchManager
 {
-    private string RootFile;
+    private string SourceVersion;
 
-    private string LocalInfoName;
+    private string InstalledVersion;
 
-    public List<string> LocalFiles;
+    public List<string> SourceFiles;
 
-    private List<string> LocalListFiles;
+    private List<string> InstalledFiles;
 
     public string Notes;
 
@@ -29,10 +29,10 @@ internal sealed class PatchManager
 
     public PatchManager()
     {
-        this.LocalFiles = new List<string>();
-        this.LocalListFiles = new List<string>();
-        this.RootFile = string.Empty;
-        this.LocalInfoName = string.Empty;
+        this.SourceFiles = new List<string>();
+        this.InstalledFiles = new List<string>();
+        this.SourceVersion = string.Empty;
+        this.InstalledVersion = string.Empty;
         this.UseLocalSource = false;
     }
 
@@ -40,10 +40,10 @@ internal sealed class PatchManager
     {
         bool flag = false;
         string text;
-        this.RootFile = reader.ReadLine();
+        this.SourceVersion = reader.ReadLine();
         while ((text = reader.ReadLine()) != null)
         {
-            if (!(text != string.Empty))
+            if (text == string.Empty)
             {
                 continue;
             }
@@ -61,7 +61,7 @@ internal sealed class PatchManager
             }
             else
             {
-                this.LocalFiles.Add(text);
+                this.SourceFiles.Add(text);
             }
         }
         return true;
@@ -115,7 +115,7 @@ internal sealed class PatchManager
         return true;
     }
 
-    public bool LoadRemoteManifest(string path)
+    public bool LoadInstalledList(string path)
     {
         if (!path.EndsWith("\\"))
         {
@@ -125,7 +125,7 @@ internal sealed class PatchManager
         {
             using (StreamReader streamReader = new StreamReader(path + this.ListFileName, Encoding.GetEncoding("UTF-8")))
             {
-                this.LocalInfoName = streamReader.ReadLine();
+                this.InstalledVersion = streamReader.ReadLine();
                 string text;
                 while ((text = streamReader.ReadLine()) != null)
                 {
@@ -133,11 +133,11 @@ internal sealed class PatchManager
                     {
                         break;
                     }
-                    if (!(text != string.Empty))
+                    if (text == string.Empty)
                     {
                         continue;
                     }
-                    this.LocalListFiles.Add(text);
+                    this.InstalledFiles.Add(text);
                 }
             }
         }
@@ -145,14 +145,14 @@ internal sealed class PatchManager
         {
             return false;
         }
-        return this.LocalListFiles.Count != 0;
+        return this.InstalledFiles.Count != 0;
     }
 
     public bool SaveLocalList(string path)
     {
         try
         {
-            if (this.LocalFiles.Count == 0)
+            if (this.SourceFiles.Count == 0)
             {
                 return false;
             }
@@ -161,8 +161,8 @@ internal sealed class PatchManager
                 path += "\\";
             }
             StreamWriter streamWriter = new StreamWriter(path + this.ListFileName, false, Encoding.GetEncoding("UTF-8"));
-            streamWriter.WriteLine(this.RootFile);
-            foreach (string item in this.LocalFiles)
+            streamWriter.WriteLine(this.SourceVersion);
+            foreach (string item in this.SourceFiles)
             {
                 streamWriter.WriteLine(item);
             }
@@ -200,15 +200,15 @@ internal sealed class PatchManager
 
     public bool NeedsUpdate()
     {
-        if (this.MinimumVersion != null && !(this.MinimumVersion == string.Empty) && ParseVersion(RootFile) < ParseVersion(MinimumVersion))
+        if (this.MinimumVersion != null && this.MinimumVersion != string.Empty && ParseVersion(SourceVersion) < ParseVersion(MinimumVersion))
         {
             return false;
         }
-        if (RootFile != LocalInfoName)
+        if (SourceVersion != InstalledVersion)
         {
             return true;
         }
-        if (RootFile == string.Empty || LocalInfoName == string.Empty)
+        if (SourceVersion == string.Empty || InstalledVersion == string.Empty)
         {
             return true;
         }
@@ -226,17 +226,17 @@ internal sealed class PatchManager
         {
             loaded = LoadRemoteList(source);
         }
-        LoadRemoteManifest(target);
+        LoadInstalledList(target);
         return loaded;
     }
 
     public bool UpdateOutdatedFiles(string source, string target)
     {
         bool updated = true;
-        for (int j = 0; j < LocalFiles.Count; j++)
+        for (int j = 0; j < SourceFiles.Count; j++)
         {
             string text = string.Empty;
-            string[] array = LocalFiles[j].Split(',');
+            string[] array = SourceFiles[j].Split(',');
             string fileName = array[0];
             string targetName = array[0];
             string version = array[1];
@@ -254,14 +254,14 @@ internal sealed class PatchManager
             bool flag = false;
             if (ParseVersion(version) >= ParseVersion(MinimumVersion))
             {
-                if (LocalListFiles.Count == 0)
+                if (InstalledFiles.Count == 0)
                 {
                     flag = true;
                 }
                 int i;
-                for (i = 0; i < LocalListFiles.Count; i++)
+                for (i = 0; i < InstalledFiles.Count; i++)
                 {
-                    string[] installed = LocalListFiles[i].Split(',');
+                    string[] installed = InstalledFiles[i].Split(',');
                     if (fileName != installed[0])
                     {
                         continue;
@@ -273,7 +273,7 @@ internal sealed class PatchManager
                     flag = true;
                     break;
                 }
-                if (i >= LocalListFiles.Count)
+                if (i >= InstalledFiles.Count)
                 {
                     flag = true;
                 }
