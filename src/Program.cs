@@ -10,7 +10,7 @@ internal static class Program
 {
   public static string BaseLocation;
 
-  public static string CacheDirectory;
+  public static string InstallDirectory;
 
   public static string ApplicationPath;
 
@@ -39,7 +39,7 @@ internal static class Program
       string text = commandLineArgs[index];
       
       if (text.IndexOf("/UpdateURL:") > -1)
-        Program.CacheDirectory = Program.GetArgumentValue(text);
+        Program.InstallDirectory = Program.GetArgumentValue(text);
       
       if (text.IndexOf("/StartApp:") > -1)
         Program.ApplicationPath = Program.GetArgumentValue(text);
@@ -56,8 +56,8 @@ internal static class Program
 
     Program.CurrentCultureName = CultureInfo.CurrentCulture.Name;
 
-    if (!Program.CacheDirectory.EndsWith("\\"))
-      Program.CacheDirectory += "\\";
+    if (!Program.InstallDirectory.EndsWith("\\"))
+      Program.InstallDirectory += "\\";
 
     if (!Program.BaseLocation.EndsWith("/"))
       Program.BaseLocation += "/";

@@ -26,13 +26,13 @@ public sealed partial class MainForm
 
       this.Report(0, this.GetString(1));
 
-      bool succeeded = patchManager.LoadAllLists(Program.BaseLocation, Program.CacheDirectory);
+      bool succeeded = patchManager.LoadAllLists(Program.BaseLocation, Program.InstallDirectory);
 
       if (succeeded && patchManager.NeedsUpdate())
       {
         this.Report(0, this.GetString(2));
 
-        succeeded = patchManager.UpdateOutdatedFiles(Program.BaseLocation, Program.CacheDirectory) && patchManager.SaveLocalList(Program.CacheDirectory);
+        succeeded = patchManager.UpdateOutdatedFiles(Program.BaseLocation, Program.InstallDirectory) && patchManager.SaveLocalList(Program.InstallDirectory);
       }
 
       if (succeeded)

@@ -157,7 +157,7 @@ public sealed class UpdateTests : IDisposable
     string game = this.WritePatch("game", "3\r\na.txt,3\r\nlog=\r\nNothing new.\r\n");
     Program.LaunchMode = "";
     Program.BaseLocation = game;
-    Program.CacheDirectory = game + "\\";
+    Program.InstallDirectory = game + "\\";
 
     using (MainForm form = new MainForm())
     using (System.Windows.Forms.Timer bound = new System.Windows.Forms.Timer())
@@ -183,7 +183,7 @@ public sealed class UpdateTests : IDisposable
   {
     Program.LaunchMode = launchMode;
     Program.BaseLocation = source;
-    Program.CacheDirectory = installDir + "\\";
+    Program.InstallDirectory = installDir + "\\";
     List<string> reports = new List<string>();
 
     using (Form owner = new Form())
