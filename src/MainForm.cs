@@ -98,8 +98,8 @@ public sealed partial class MainForm : Form
     this.BackColor = System.Drawing.Color.Black;
     this.ClientSize = new System.Drawing.Size(598, 276);
     this.ControlBox = false;
-    this.Controls.Add((Control) this.button1);
-    this.Controls.Add((Control) this.textBox3);
+    this.Controls.Add(this.button1);
+    this.Controls.Add(this.textBox3);
     this.Name = "Form2";
     this.Text = "Update";
     this.Load += new EventHandler(this.MainForm_Load);

@@ -67,7 +67,7 @@ internal static class Program
     if (Program.LaunchMode == "")
       Program.BaseLocation = Application.StartupPath;
 
-    Application.Run((Form) new MainForm());
+    Application.Run(new MainForm());
   }
 
   private static string GetArgumentValue(string argument)
@@ -123,7 +123,7 @@ internal static class Program
       }
 
       if (0 < str.Length && path.Equals(str.ToLower()))
-        arrayList.Add((object) process);
+        arrayList.Add(process);
       else
         process.Dispose();
     }
