@@ -473,11 +473,9 @@ internal sealed class PatchManager
             Directory.CreateDirectory(destination + text);
         }
         Directory.CreateDirectory(destination);
-        FileStream fileStream = stream;
-        try
+        using (stream)
         {
-            GZipStream gZipStream2 = gZipStream;
-            try
+            using (gZipStream)
             {
                 for (int i = 0; i < 4; i++)
                 {
@@ -526,20 +524,6 @@ internal sealed class PatchManager
                     num3++;
                 }
                 while (num3 < num2);
-            }
-            finally
-            {
-                if (gZipStream2 != null)
-                {
-                    ((IDisposable)gZipStream2).Dispose();
-                }
-            }
-        }
-        finally
-        {
-            if (fileStream != null)
-            {
-                ((IDisposable)fileStream).Dispose();
             }
         }
         DeleteFileIfExists(path);
