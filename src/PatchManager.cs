@@ -502,12 +502,12 @@ internal sealed class PatchManager
                     num = gZipStream.ReadByte();
                     array = new byte[num];
                     ReadBlock(gZipStream, array, num);
-                    string @string = Encoding.Unicode.GetString(array);
+                    string name = Encoding.Unicode.GetString(array);
                     for (int i = 0; i < 4; i++)
                     {
                         gZipStream.ReadByte();
                     }
-                    string entryPath = destination + text + text2 + "\\" + @string;
+                    string entryPath = destination + text + text2 + "\\" + name;
                     bool inside = IsUnderDirectory(destination + text, destination + text + text2 + "\\") && IsUnderDirectory(destination + text, entryPath);
                     if (inside && text2 != string.Empty)
                     {
